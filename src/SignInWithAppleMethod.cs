@@ -5,11 +5,9 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Authentication.External;
-using Nop.Services.Cms;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Plugins;
-using Nop.Web.Framework.Infrastructure;
 using System.Threading.Tasks;
 
 namespace MelveVo.Plugin.ExternalAuth.SignInWithApple;
@@ -31,7 +29,7 @@ public class SignInWithAppleMethod : BasePlugin, IExternalAuthenticationMethod
     /// </summary>
     public override string GetConfigurationPageUrl()
     {
-        return _webHelper.GetStoreLocation() + SignInWithApplePlugin.ConfigurationControllerPath;
+        return _webHelper.GetStoreLocation() + PluginLog.ConfigurationControllerPath;
     }
 
     /// <summary>
@@ -69,7 +67,7 @@ public class SignInWithAppleMethod : BasePlugin, IExternalAuthenticationMethod
     public override async Task UninstallAsync()
     {
         //locales
-        await InstallLocaleResources.UnInstallAsync(MelveVo.Plugin.ExternalAuth.SignInWithApple.SignInWithApplePlugin.SystemName);
+        await InstallLocaleResources.UnInstallAsync(MelveVo.Plugin.ExternalAuth.SignInWithApple.PluginLog.SystemName);
 
         var settingService = EngineContext.Current.Resolve<ISettingService>();
         await settingService.DeleteSettingAsync<SignInWithAppleSettings>();

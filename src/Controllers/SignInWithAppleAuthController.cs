@@ -15,7 +15,6 @@ using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
 using Nop.Data;
-using Nop.Services.Logging;
 using Nop.Services.Authentication;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
@@ -23,9 +22,6 @@ using Nop.Services.Security;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Models;
-using Nop.Web.Framework.Mvc.Filters;
-using Nop.Web.Framework.Validators;
-using Nop.Web.Models.Customer;
 
 namespace MelveVo.Plugin.ExternalAuth.SignInWithApple.Controllers;
 

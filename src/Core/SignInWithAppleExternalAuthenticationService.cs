@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Localization;
-using Nop.Core.Domain.Messages;
 using Nop.Core.Events;
 using Nop.Data;
 using Nop.Services.Authentication.External;
@@ -125,18 +124,18 @@ public class SignInWithAppleExternalAuthenticationService : ExternalAuthenticati
         //check whether plugin is active
         if (!await _authenticationPluginManager.IsPluginActiveAsync(parameters.ProviderSystemName, userInCurrentSession, store.Id))
         {
-            return ErrorAuthentication(new List<string> { SignInWithAppleExternalAuthenticationDefaults.AuthError }, returnUrl);
+            return ErrorAuthentication(new List<string> { SignInWithAppleDefaults.AuthError }, returnUrl);
         }
 
         if (_debugInfo)
         {
             StringBuilder debugInfo = new StringBuilder();
-            debugInfo.AppendLine(SignInWithAppleExternalAuthenticationDefaults.AuthenticationDebugInfoDefaultText);
-            debugInfo.AppendLine(string.Format(SignInWithAppleExternalAuthenticationDefaults.ProviderSystemNameFormat, parameters.ProviderSystemName));
-            debugInfo.AppendLine(string.Format(SignInWithAppleExternalAuthenticationDefaults.ExternalIdentifierFormat, parameters.ExternalIdentifier));
-            debugInfo.AppendLine(string.Format(SignInWithAppleExternalAuthenticationDefaults.ExternalDisplayIdentifierFormat, parameters.ExternalDisplayIdentifier));
-            debugInfo.AppendLine(string.Format(SignInWithAppleExternalAuthenticationDefaults.EmailFormat, parameters.Email));
-            debugInfo.AppendLine(string.Format(SignInWithAppleExternalAuthenticationDefaults.AccessTokenFormat, string.IsNullOrEmpty(parameters.AccessToken) ? string.Empty : "***"));
+            debugInfo.AppendLine(SignInWithAppleDefaults.AuthenticationDebugInfoDefaultText);
+            debugInfo.AppendLine(string.Format(SignInWithAppleDefaults.ProviderSystemNameFormat, parameters.ProviderSystemName));
+            debugInfo.AppendLine(string.Format(SignInWithAppleDefaults.ExternalIdentifierFormat, parameters.ExternalIdentifier));
+            debugInfo.AppendLine(string.Format(SignInWithAppleDefaults.ExternalDisplayIdentifierFormat, parameters.ExternalDisplayIdentifier));
+            debugInfo.AppendLine(string.Format(SignInWithAppleDefaults.EmailFormat, parameters.Email));
+            debugInfo.AppendLine(string.Format(SignInWithAppleDefaults.AccessTokenFormat, string.IsNullOrEmpty(parameters.AccessToken) ? string.Empty : "***"));
 
             foreach (var claim in parameters.Claims)
             {

@@ -1,7 +1,6 @@
 using MelveVo.Plugin.ExternalAuth.SignInWithApple;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
-using Nop.Core.Domain.Tax;
 using Nop.Web.Framework.Models;
 using Nop.Web.Framework.Mvc.ModelBinding;
 
