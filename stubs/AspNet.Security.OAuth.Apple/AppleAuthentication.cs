@@ -72,7 +72,11 @@ public class AppleAuthenticationHandler(IOptionsMonitor<AppleAuthenticationOptio
         var handler = new JwtSecurityTokenHandler();
         return handler.WriteToken(handler.CreateJwtSecurityToken(Options.TeamId, "https://appleid.apple.com",
             new ClaimsIdentity([new Claim(JwtRegisteredClaimNames.Sub, Options.ClientId)]), now, now.AddMinutes(5), now,
-            new SigningCredentials(new ECDsaSecurityKey(algorithm) { KeyId = Options.KeyId }, SecurityAlgorithms.EcdsaSha256)));
+            new SigningCredentials(new ECDsaSecurityKey(algorithm) { KeyId = Options.KeyId }, SecurityAlgorithms.EcdsaSha256)
+            {
+                //the key is disposed after signing, so no signer may be kept for it
+                CryptoProviderFactory = new CryptoProviderFactory { CacheSignatureProviders = false }
+            }));
     }
 
     protected override async Task<OAuthTokenResponse> ExchangeCodeAsync(OAuthCodeExchangeContext context)
