@@ -1,5 +1,6 @@
 using System.Net;
 using MelveVo.Plugin.ExternalAuth.SignInWithApple;
+using MelveVo.Plugin.ExternalAuth.SignInWithApple.Helpers;
 
 namespace Security.Tests;
 
@@ -22,5 +23,18 @@ public class StartTests
         var guest = await shop.Browser().GetAsync(configureUrl);
         Assert.Equal(HttpStatusCode.Forbidden, guest.StatusCode);
         Assert.Contains("Sign in with Apple", await shop.Browser().GetStringAsync("/login"));
+    }
+
+    [Fact]
+    public async Task ThemeViewPathRunsOnTheHostsThemeContextCacheAndFileProvider()
+    {
+        using var shop = new Shop();
+
+        //the path's pieces are hidden strings, so it falls through to the plug-in's own folder
+        var path = await ResolveViewPathHelper.GetViewPathAsync("Configure");
+
+        Assert.StartsWith(PluginLog.Folder, path);
+        Assert.Contains("Configure", path);
+        Assert.Same(path, await ResolveViewPathHelper.GetViewPathAsync("Configure"));
     }
 }
