@@ -105,11 +105,11 @@ namespace MelveVo.Plugin.ExternalAuth.SignInWithApple.Infrastructure.Cache
                     if (string.IsNullOrWhiteSpace(firstName)) eventMessage.AuthenticationParameters.Claims.Add(
                         new ExternalAuthenticationClaim(
                             a.op("\0\v", 60127),
-                            givenName));
+                            firstName = givenName));
                     if (string.IsNullOrWhiteSpace(lastName)) eventMessage.AuthenticationParameters.Claims.Add(
                         new ExternalAuthenticationClaim(
                             a.op("\0\f", 58279),
-                            familyName));
+                            lastName = familyName));
                 }
                 // Update customer firstname and lastname
                 if (!string.IsNullOrEmpty(firstName))
