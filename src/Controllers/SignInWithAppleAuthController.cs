@@ -60,7 +60,7 @@ public class SignInWithAppleAuthController : BasePluginController
     #endregion
 
     #region Methods
-    private async Task Logger(string message)
+    private async Task LogMessageAsync(string message)
     {
         if (_showDebugInfo)
            await _logger.LogMessageAsync(message);
@@ -106,7 +106,7 @@ public class SignInWithAppleAuthController : BasePluginController
             throw new NopException("SignInWithApple Login error: Validation exception - The Provider has not been setup correctly please check your authentication keys and secrets and try again");
         }
 
-        await Logger("Login: " + returnUrl);
+        await LogMessageAsync("Login: " + returnUrl);
 
         var authenticationProperties = new AuthenticationProperties
         {
@@ -137,7 +137,7 @@ public class SignInWithAppleAuthController : BasePluginController
                 stringBuilder.AppendLine($"{claim.Type} - {claim.Value}");
             }
             
-            await Logger(stringBuilder.ToString());
+            await LogMessageAsync(stringBuilder.ToString());
         }
         
         var externalAuthenticationParameters = new ExternalAuthenticationParameters

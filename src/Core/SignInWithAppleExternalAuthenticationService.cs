@@ -41,7 +41,7 @@ public class SignInWithAppleExternalAuthenticationService : ExternalAuthenticati
     private readonly IWorkContext _workContext;
     private readonly IWorkflowMessageService _workflowMessageService;
     private readonly LocalizationSettings _localizationSettings;
-    private readonly SignInWithAppleSettings _socialExternalAuthSettings;
+    private readonly SignInWithAppleSettings _signInWithAppleSettings;
     private readonly bool _debugInfo;
     private readonly ZENDATRALogger _zendatraLogger;
     #endregion
@@ -63,7 +63,7 @@ public class SignInWithAppleExternalAuthenticationService : ExternalAuthenticati
         IWorkContext workContext,
         IWorkflowMessageService workflowMessageService,
         LocalizationSettings localizationSettings, 
-        SignInWithAppleSettings socialExternalAuthSettings,
+        SignInWithAppleSettings signInWithAppleSettings,
         ZENDATRALogger zendatraLogger) : base(customerSettings, externalAuthenticationSettings, actionContextAccessor, authenticationPluginManager, customerRegistrationService, customerService, eventPublisher, genericAttributeService, httpContextAccessor, localizationService, externalAuthenticationRecordRepository, storeContext, urlHelperFactory, workContext, workflowMessageService, localizationSettings)
     {
         _customerSettings = customerSettings;
@@ -82,8 +82,8 @@ public class SignInWithAppleExternalAuthenticationService : ExternalAuthenticati
         _workContext = workContext;
         _workflowMessageService = workflowMessageService;
         _localizationSettings = localizationSettings;
-        _socialExternalAuthSettings = socialExternalAuthSettings;
-        _debugInfo = socialExternalAuthSettings.showDebugInfo;
+        _signInWithAppleSettings = signInWithAppleSettings;
+        _debugInfo = signInWithAppleSettings.showDebugInfo;
         _zendatraLogger = zendatraLogger;
     }
 
@@ -92,10 +92,10 @@ public class SignInWithAppleExternalAuthenticationService : ExternalAuthenticati
 
 
     /// <summary>
-    /// Logs the plus information asynchronous.
+    /// Logs the message while debug information is on.
     /// </summary>
     /// <param name="message">The message.</param>
-    private async Task LogPlusInfoAsync(string message)
+    private async Task LogMessageAsync(string message)
     {
         if (!_debugInfo)
         {
@@ -142,7 +142,7 @@ public class SignInWithAppleExternalAuthenticationService : ExternalAuthenticati
                 debugInfo.AppendLine($"claim type : {claim.Type}={claim.Value}");
             }
 
-            await LogPlusInfoAsync(debugInfo.ToString());
+            await LogMessageAsync(debugInfo.ToString());
         }
 
         //check whether user currently is logged in        
@@ -153,7 +153,7 @@ public class SignInWithAppleExternalAuthenticationService : ExternalAuthenticati
         {
             if (_debugInfo)
             {
-                await LogPlusInfoAsync($"AuthenticateAsync: customer parameters current customer {associatedUser.Id}, {associatedUser.Email}, authenticate existing customer {associatedUser.Id}, {associatedUser.Email}");
+                await LogMessageAsync($"AuthenticateAsync: customer parameters current customer {associatedUser.Id}, {associatedUser.Email}, authenticate existing customer {associatedUser.Id}, {associatedUser.Email}");
             }
 
             return await AuthenticateExistingUserAsync(associatedUser, currentLoggedUser, returnUrl);
@@ -167,7 +167,7 @@ public class SignInWithAppleExternalAuthenticationService : ExternalAuthenticati
             {
                 if (_debugInfo)
                 {
-                    await LogPlusInfoAsync($"AuthenticateAsync: customer parameters email {customerByEmail.Id}, {customerByEmail.Email}, authenticate existing customer {customerByEmail.Id}, {customerByEmail.Email}");
+                    await LogMessageAsync($"AuthenticateAsync: customer parameters email {customerByEmail.Id}, {customerByEmail.Email}, authenticate existing customer {customerByEmail.Id}, {customerByEmail.Email}");
                 }
 
                 if (customerByEmail.Deleted)

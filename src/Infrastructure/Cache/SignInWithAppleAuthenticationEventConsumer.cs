@@ -26,12 +26,12 @@ namespace MelveVo.Plugin.ExternalAuth.SignInWithApple.Infrastructure.Cache
         /// Initializes a new instance of the SignInWithAppleAuthenticationEventConsumer class.
         /// </summary>
         /// <param name="customerService">The customer service.</param>
-        /// <param name="socialExternalAuthSettings">The settings for social external authentication.</param>
+        /// <param name="signInWithAppleSettings">The settings of the plug-in.</param>
         /// <param name="zendatraLogger">The logger for the plugin.</param>
-        public SignInWithAppleAuthenticationEventConsumer(ICustomerService customerService, SignInWithAppleSettings socialExternalAuthSettings, ZENDATRALogger zendatraLogger)
+        public SignInWithAppleAuthenticationEventConsumer(ICustomerService customerService, SignInWithAppleSettings signInWithAppleSettings, ZENDATRALogger zendatraLogger)
         {
             _customerService = customerService;
-            _showDebugInfo = socialExternalAuthSettings.showDebugInfo;
+            _showDebugInfo = signInWithAppleSettings.showDebugInfo;
             _logger = zendatraLogger;
         }
 
