@@ -67,7 +67,7 @@ public class SignInWithAppleMethod : BasePlugin, IExternalAuthenticationMethod
     public override async Task UninstallAsync()
     {
         //locales
-        await InstallLocaleResources.UnInstallAsync(MelveVo.Plugin.ExternalAuth.SignInWithApple.PluginLog.SystemName);
+        await InstallLocaleResources.UnInstallAsync(PluginLog.SystemName);
 
         var settingService = EngineContext.Current.Resolve<ISettingService>();
         await settingService.DeleteSettingAsync<SignInWithAppleSettings>();

@@ -134,8 +134,7 @@ namespace MelveVo.Plugin.ExternalAuth.SignInWithApple.Controllers
             var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
             var appleSettings = await _settingService.LoadSettingAsync<SignInWithAppleSettings>(storeScope);
 
-            var webHelper = _webHelper;
-            string storeLocation = webHelper.GetStoreLocation((await _storeContext.GetCurrentStoreAsync()).SslEnabled);
+            string storeLocation = _webHelper.GetStoreLocation((await _storeContext.GetCurrentStoreAsync()).SslEnabled);
             if (storeScope > 0)
             {
                 var store = await _storeService.GetStoreByIdAsync(storeScope);
@@ -183,8 +182,7 @@ namespace MelveVo.Plugin.ExternalAuth.SignInWithApple.Controllers
             var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
             var appleSettings = await _settingService.LoadSettingAsync<SignInWithAppleSettings>(storeScope);
 
-            var webHelper = _webHelper;
-            string storeLocation = webHelper.GetStoreLocation((await _storeContext.GetCurrentStoreAsync()).SslEnabled);
+            string storeLocation = _webHelper.GetStoreLocation((await _storeContext.GetCurrentStoreAsync()).SslEnabled);
             if (storeScope > 0)
             {
                 var store = await _storeService.GetStoreByIdAsync(storeScope);

@@ -35,9 +35,9 @@ namespace MelveVo.Plugin.ExternalAuth.SignInWithApple.Helpers
             // Note the key is built from the theme name and the view path.
             var viewKey = cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
             // gets the cached path if so. Or adds it to cache if not there yet.
-            var theViewPath = await cacheManager.GetAsync(viewKey, () =>
+            return await cacheManager.GetAsync(viewKey, () =>
             {
-                var fileProvider = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>();
+                var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
                 // For new themes, start with Themes folder.
                 string pathToUse = a.op("\0\u000f", 61369) + currentThemeName + a.op("\0\u0010\0", 61000) + file;
                 if (!fileProvider.FileExists(fileProvider.MapPath(pathToUse)))
@@ -57,7 +57,6 @@ namespace MelveVo.Plugin.ExternalAuth.SignInWithApple.Helpers
                 }
                 return pathToUse;
             });
-            return theViewPath;
         }
     }
 }

@@ -100,7 +100,7 @@ namespace MelveVo.Plugin.ExternalAuth.SignInWithApple.Infrastructure.Cache
                     if (eventMessage.AuthenticationParameters.Claims == null)
                     {
                         eventMessage.AuthenticationParameters.Claims =
-                                        new System.Collections.Generic.List<ExternalAuthenticationClaim>();
+                                        new List<ExternalAuthenticationClaim>();
                     }
                     if (string.IsNullOrWhiteSpace(firstName)) eventMessage.AuthenticationParameters.Claims.Add(
                         new ExternalAuthenticationClaim(
